@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Windows.Forms;
+using LibExtensions;
 
 namespace ObdeVik
 {
@@ -32,6 +33,8 @@ namespace ObdeVik
 
     private void FLogger_FormClosing(object sender, FormClosingEventArgs e)
     {
+      // closing only hides, so that ShowLog can show the window again
+      e.Cancel = true;
       Visible = false;
     }
 

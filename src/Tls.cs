@@ -3,6 +3,7 @@ using System.Windows.Forms;
 using OpenSSL;
 using System.Xml;
 using System.Text;
+using LibExtensions;
 
 namespace ObdeVik
 {

@@ -8,6 +8,7 @@ using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Digests;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.Pkcs;
+using LibExtensions;
 
 namespace ObdeVik
 {
@@ -90,6 +91,7 @@ namespace ObdeVik
         _out = outBytes.AsString1252();
         return true;
       }
+      _error = errors;
       return false;
     }
     //------ END CMS Decrypt for Ge.V90 -----------------

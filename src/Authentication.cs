@@ -22,14 +22,14 @@ namespace ObdeVik
 
         public Authentication(string header)
         {
-            // "Digest" must appear after the first character of the header text, and a
-            // "\r\nContent" line must follow it. Only the text between the two is parsed.
+            // "Digest" must appear after the first character of the header text. Only the text from
+            // there to the end of its line is parsed.
             int wwwAuthenticateIndex = header.IndexOf("Digest");
 
             if (wwwAuthenticateIndex > 0)
             {
                 string authHeaderValue = header.Substring(wwwAuthenticateIndex);
-                int substringend = authHeaderValue.IndexOf("\r\nContent");
+                int substringend = authHeaderValue.IndexOf("\r\n");
                 authHeaderValue = authHeaderValue.Substring(0, substringend);
                 StartAuthentication(authHeaderValue);
             }

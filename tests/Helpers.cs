@@ -102,7 +102,6 @@ namespace ObdeVik.Tests
          if(Tls.tlsServer != null) { Tls.Deinit(); }
          Device.Disconnect();
          Device.StopServer();
-         Pump(() => true);
          Form.Dispose();
       }
    }

@@ -147,14 +147,11 @@ namespace ObdeVik
                                 // An unparsable nc gives 0, because TryParse zeroes its output on
                                 // failure.
                                 if (parsedRequestAuthHeader.TryGetValue("nc", out nc))
-                                    if (Int32.TryParse(nc, out nc_num))
+                                    if (Int32.TryParse(nc, System.Globalization.NumberStyles.HexNumber, null, out nc_num))
                                         nc_num++;
 
-                                nc = "";
-                                // A format string of 32 zeros pads the count, so 1 becomes
-                                // thirty-one zeros followed by "1".
-                                for (int i = 32; i > 0; i--) nc += '0';
-                                nc = nc_num.ToString(nc);
+                                // The count is written as 8 hex digits, so 1 becomes "00000001".
+                                nc = nc_num.ToString("x8");
 
                                 // 16 random bytes give a 32-character cnonce.
                                 string cnonce = System.BitConverter.ToString(array).Replace("-", "").ToLower();

@@ -26,7 +26,18 @@ namespace LibExtensions
       // gunzips the text's bytes and returns the result as text
       public static string InflateGzip(this string _text)
       {
-         using(GZipStream zip = new GZipStream(new MemoryStream(_text.AsBytes1252()), CompressionMode.Decompress))
+         return Inflate(new GZipStream(new MemoryStream(_text.AsBytes1252()), CompressionMode.Decompress));
+      }
+      
+      // inflates HTTP's deflate coding, the zlib format: deflate data after a 2-byte header
+      public static string InflateDeflate(this string _text)
+      {
+         return Inflate(new DeflateStream(new MemoryStream(_text.AsBytes1252(), 2, _text.Length - 2), CompressionMode.Decompress));
+      }
+      
+      private static string Inflate(Stream _zip)
+      {
+         using(Stream zip = _zip)
          using(MemoryStream output = new MemoryStream())
          {
             zip.CopyTo(output);

@@ -138,7 +138,7 @@ namespace ObdeVik
           }
           else if (_encoding == "deflate")
           {
-            content = content.InflateGzip();
+            content = content.InflateDeflate();
             contentLength = content.Length;
           }
           else

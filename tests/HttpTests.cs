@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Windows.Forms;
 using LibExtensions;
 using ObdeVik;
+using Org.BouncyCastle.Utilities.Zlib;
 using Xunit;
 
 namespace ObdeVik.Tests
@@ -31,6 +33,17 @@ namespace ObdeVik.Tests
             tls.tlsServer.httpTier.RawIn(answer);
             Assert.True(Session.Pump(() => tls.Responses == 2));
             Assert.Equal("<?xml version=\"1.0\"?><v><b></v>", tls.InContent);
+            
+            // HTTP's deflate is the zlib format
+            MemoryStream zlib = new MemoryStream();
+            using(ZOutputStream z = new ZOutputStream(zlib, JZlib.Z_DEFAULT_COMPRESSION))
+            {
+               z.Write(new byte[] { 65, 66, 67 }, 0, 3);
+            }
+            body = zlib.ToArray().AsString1252();
+            tls.tlsServer.httpTier.RawIn("HTTP/1.1 200 OK\r\nContent-Type: application/hgp;encap=txt\r\nContent-Encoding: deflate\r\nContent-Length: " + body.Length + "\r\n\r\n" + body);
+            Assert.True(Session.Pump(() => tls.Responses == 3));
+            Assert.Equal("ABC", tls.InContent);
          }
       }
       

@@ -121,6 +121,7 @@ namespace ObdeVik.Tests
             Assert.Equal("n0nce", auth["nonce"]);
             Assert.Equal("/meter", auth["uri"]);
             Assert.Equal("auth", auth["qop"]);
+            Assert.Equal("00000001", auth["nc"]);
             string expected = Md5(Md5("admin:gw:secret") + ":n0nce:" + auth["nc"] + ":" + auth["cnonce"] + ":auth:" + Md5("GET:/meter"));
             Assert.Equal(expected, auth["response"]);
             

@@ -212,8 +212,6 @@ namespace ObdeVik
          // DeviceId is the peer certificate common name with ".SMGW" removed, so "ABC123.SMGW"
          // becomes "ABC123". The replace affects every occurrence, not just a suffix.
          DeviceId = client.PeerCertificate.GetDN_CommonName().Replace(".SMGW", "");
-         string devId = client.PeerCertificate.GetDN_SerialNumber();
-         string infoStr = client.PeerCertificate.ToString(true);
          // A certificate whose DN serial number is exactly "0" counts as a non-work certificate;
          // any other value, including an empty one, sets IsWorkCertificate.
          IsWorkCertificate = (client.PeerCertificate.GetDN_SerialNumber() == "0") ? false : true;

@@ -32,11 +32,5 @@ namespace OpenSSL
          IList<string> values = cert.SubjectDN.GetValueList(_oid);
          return (values.Count > 0) ? values[0] : "";
       }
-      
-      // the whole certificate as text, or only its subject
-      public string ToString(bool _full)
-      {
-         return _full ? cert.ToString() : cert.SubjectDN.ToString();
-      }
    }
 }

@@ -296,7 +296,7 @@ namespace ObdeVik
             // An empty custom id falls back to DeviceId, which is set from the peer certificate.
             string deviceId = (customDeviceId == "") ? DeviceId : customDeviceId;
             string reqId = Guid.NewGuid().ToString();
-            string responceType = "xml";
+            string encapType = "xml";
             CompressionType compressContent = CompressionType.None;
             bool encryptContent = false;
 
@@ -363,7 +363,7 @@ namespace ObdeVik
                     }
                     else
                     {
-                        sb.Append("Content-Type: application/hgp;encap=" + responceType + "\r\n");
+                        sb.Append("Content-Type: application/hgp;encap=" + encapType + "\r\n");
                     }
                 }
                 // Length is the character count of the final content, so it matches the byte count
@@ -427,10 +427,10 @@ namespace ObdeVik
         /// </summary>
         /// <param name="client"></param>
         /// <param name="clientCert"></param>
-        /// <param name="succuess"></param>
-        private void ClientOnAuthenticate(TlsClient client, String clientCert, bool succuess)
+        /// <param name="success"></param>
+        private void ClientOnAuthenticate(TlsClient client, String clientCert, bool success)
         {
-            if (succuess)
+            if (success)
             {
                 // The device id is the certificate common name with ".SMGW" removed.
                 DeviceId = client.PeerCertificate.GetDN_CommonName().Replace(".SMGW", "");

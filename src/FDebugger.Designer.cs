@@ -159,7 +159,7 @@ namespace ObdeVik
       this.MainMenuStrip = this.MenuLeiste;
       this.Name = "FDebugger";
       this.Text = "DEBUGGER";
-      this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.FLogger_FormClosing);
+      this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.FDebugger_FormClosing);
       ((System.ComponentModel.ISupportInitialize)(this.DGV)).EndInit();
       this.MenuLeiste.ResumeLayout(false);
       this.MenuLeiste.PerformLayout();

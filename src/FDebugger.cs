@@ -31,7 +31,7 @@ namespace ObdeVik
       return DGV.ToCSVString(false);
     }
 
-    private void FLogger_FormClosing(object sender, FormClosingEventArgs e)
+    private void FDebugger_FormClosing(object sender, FormClosingEventArgs e)
     {
       // closing only hides, so that ShowLog can show the window again
       e.Cancel = true;

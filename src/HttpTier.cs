@@ -132,7 +132,7 @@ namespace ObdeVik
                 case 0:
                     // Without a full line nothing happens and the parser waits for more data.
                     n = recvdata.IndexOf("\r\n");
-                    if (!(n == -1))
+                    if (n != -1)
                     {
                         string ss = recvdata.Substring(0, n);
                         string errText = "";
@@ -181,7 +181,7 @@ namespace ObdeVik
                             ProcessData();
                         }
                     }
-                    else if (!(n == -1))
+                    else if (n != -1)
                     {
                         string ss = recvdata.Substring(0, n);
                         string errText = "";
@@ -204,7 +204,7 @@ namespace ObdeVik
                     // The whole buffer is handed to AddContent, which decides whether the body is
                     // complete.
                     string s = recvdata;
-                    recvdata = recvdata.Substring(recvdata.Length);
+                    recvdata = "";
                     string errTxt = "";
                     if (req_res.AddContent(s, ref errTxt))
                     {
